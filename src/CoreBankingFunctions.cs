@@ -13,6 +13,7 @@ namespace ATM_Bridge
 
         public CoreBankingFunctions()
         {
+            ss.GetConfigs(@"Settings.txt");
             cd = new System.Net.NetworkCredential(ss.User, ss.Pass, ss.Domain);
             atmService.Url = string.Format("http://{0}:{1}/{2}/WS/{3}/Codeunit/ATMBridge", ss.Server, ss.Port, ss.Instance, ss.CompanyName);
             atmService.PreAuthenticate = true;
