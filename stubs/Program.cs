@@ -1,0 +1,16 @@
+// Starts one of the stand-ins in this folder (not part of the bridge):
+//   Stubs.exe corebanking DATAFILE [ADDRESS] [PORT]   the core banking SOAP service
+using System;
+using System.Threading;
+
+namespace Stubs
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            new CoreBankingStub(args[1]).Start(args.Length > 2 ? args[2] : "127.0.0.1", args.Length > 3 ? int.Parse(args[3]) : 7047);
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}
