@@ -2840,7 +2840,7 @@ namespace ATM_Bridge
             var returnValue = "";
             try
             {
-                returnValue = "00441814" + echoRequest.Substring(8, echoRequest.Length - 17) + "830" + echoRequest.Substring(echoRequest.Length - 6);
+                returnValue = (echoRequest.Length - 4).ToString("0000") + "1814" + echoRequest.Substring(8, echoRequest.Length - 17) + "830" + echoRequest.Substring(echoRequest.Length - 6);
             }
             catch (Exception ex)
             {
