@@ -14,7 +14,7 @@ namespace ATM_Bridge
                 SocketUtility.PortNumber = int.Parse(atmProxySetup.CoopBankPort);
                 SocketUtility.IpAddressServerEp = atmProxySetup.CoopBankServer;
                 SocketUtility.IpAddressLocalEp = atmProxySetup.LocalEndPointIP;
-                SocketUtility.LiveSwitch = true;
+                SocketUtility.LiveSwitch = !(args.Length > 0 && args[0] == "test");
                 Console.Title = $"[EVNENIA {DateTime.Now.Year} © ATMPROXY] [{SocketUtility.IpAddressServerEp}] [{SocketUtility.PortNumber.ToString()}]";
             }
             catch (Exception exception)
@@ -26,7 +26,10 @@ namespace ATM_Bridge
             {
                 try
                 {
-                    new SocketUtility();
+                    if (SocketUtility.LiveSwitch)
+                        new SocketUtility();
+                    else
+                        new TestUtility();
                 }
                 catch (Exception exception)
                 {
