@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -175,17 +174,17 @@ namespace ATM_Bridge.Tests
         }
 
         [Fact]
-        public void Job15_OfflineSampleRunPostsTheSampleOnce()
+        public async Task Job15_OfflineSampleRunPostsTheSampleOnce()
         {
             // As a user starts it: ATM_Bridge.exe test, in a folder with the Settings.txt.
             Process bridge = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(ISO8583).Assembly.Location + "\" test") { WorkingDirectory = Bank.Folder, UseShellExecute = false, RedirectStandardOutput = true });
             try
             {
                 Task<string> output = bridge.StandardOutput.ReadToEndAsync();
-                Thread.Sleep(5000);
+                await Task.Delay(5000);
                 Assert.Equal(49000, Bank.Balance(Card));
                 bridge.Kill();
-                Assert.Contains("Cash Withdrawal - Visa ATM Response", output.Result);
+                Assert.Contains("Cash Withdrawal - Visa ATM Response", await output);
             }
             finally
             {
