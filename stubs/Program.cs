@@ -1,7 +1,6 @@
 // Starts one of the stand-ins in this folder (not part of the bridge):
 //   Stubs.exe corebanking DATAFILE [ADDRESS] [PORT]   the core banking SOAP service
 //   Stubs.exe switch ADDRESS PORT REQUESTSFILE        the card switch
-using System;
 using System.Threading;
 
 namespace Stubs
