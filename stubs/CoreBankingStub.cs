@@ -103,62 +103,59 @@ namespace Stubs
             List<string> refs = p.Keys.ToList();
             Console.WriteLine("{0}({1})", op, string.Join(", ", p.Values));
             object returnValue = null;
-            lock (entries)
+            switch (op)
             {
-                switch (op)
-                {
-                    case "GetLinkedCardInfo":
-                        Card card = CardOf(p["cardNumber"]);
-                        p["linkedAccountNumber"] = card == null ? "" : card.Account;
-                        p["accountCanWithdraw"] = card == null ? "No" : card.MayWithdraw;
-                        p["cardHolderName"] = card == null ? "" : card.Name;
-                        p["status"] = card != null && card.Status == "Active" ? "1" : "0";
-                        returnValue = card == null ? 0 : 1;
-                        refs.RemoveAt(0);
-                        break;
-                    case "GetBookBalance":
-                        Account account = AccountOf(p["cardNumber"]);
-                        p["status"] = account == null ? "0" : "1";
-                        p["statusDescription"] = account == null ? "" : (-account.Balance * 100).ToString("0", Inv);
-                        refs.RemoveAt(0);
-                        break;
-                    case "GetUnclearedEffects":
-                        account = AccountOf(p["cardAccountNumber"]);
-                        p["responseMessage"] = account == null ? "0" : (account.Uncleared * 100).ToString("0", Inv);
-                        refs.RemoveAt(0);
-                        break;
-                    case "ChargesTotalAmount":
-                        decimal charge;
-                        returnValue = charges.TryGetValue(p["transactionType"], out charge) ? charge : 0m;
-                        refs.Clear();
-                        break;
-                    case "TraceIdExists":
-                        returnValue = entries.Any(e => e.Trace == p["traceIdx"] && e.Account == p["cardAccountNumber"]);
-                        break;
-                    case "ReversalTraceIdExists":
-                        returnValue = entries.Any(e => e.ReversalTrace == p["reversalTraceIdx"] && e.Reversed == "1" && e.Account == p["cardAccountNumber"]);
-                        refs.Clear();
-                        break;
-                    case "Withdraw":
-                    case "WithdrawMpesa":
-                        Post(p);
-                        break;
-                    case "LogAtmRequest":
-                        requestLog.Add(string.Join("|", p.Values));
-                        break;
-                    case "GetAccountMinistatement":
-                        string accountNo = CardOf(p["cardNumber"]) == null ? p["cardNumber"] : CardOf(p["cardNumber"]).Account;
-                        var latest = entries.Where(e => e.Account == accountNo).Reverse().Take(5).Reverse();
-                        p["status"] = "1";
-                        p["statusDescription"] = JsonConvert.SerializeObject(new
-                        {
-                            Transactions = latest.Select(e => new { transactionID = e.Trace, postingDate = e.Posted.ToString("yyyy-MM-dd"), postingTime = e.Posted.ToString("HH:mm:ss"), amount = (int)-e.Amount })
-                        });
-                        refs.RemoveAt(0);
-                        break;
-                    default:
-                        throw new InvalidOperationException("No operation " + op);
-                }
+                case "GetLinkedCardInfo":
+                    Card card = CardOf(p["cardNumber"]);
+                    p["linkedAccountNumber"] = card == null ? "" : card.Account;
+                    p["accountCanWithdraw"] = card == null ? "No" : card.MayWithdraw;
+                    p["cardHolderName"] = card == null ? "" : card.Name;
+                    p["status"] = card != null && card.Status == "Active" ? "1" : "0";
+                    returnValue = card == null ? 0 : 1;
+                    refs.RemoveAt(0);
+                    break;
+                case "GetBookBalance":
+                    Account account = AccountOf(p["cardNumber"]);
+                    p["status"] = account == null ? "0" : "1";
+                    p["statusDescription"] = account == null ? "" : (-account.Balance * 100).ToString("0", Inv);
+                    refs.RemoveAt(0);
+                    break;
+                case "GetUnclearedEffects":
+                    account = AccountOf(p["cardAccountNumber"]);
+                    p["responseMessage"] = account == null ? "0" : (account.Uncleared * 100).ToString("0", Inv);
+                    refs.RemoveAt(0);
+                    break;
+                case "ChargesTotalAmount":
+                    decimal charge;
+                    returnValue = charges.TryGetValue(p["transactionType"], out charge) ? charge : 0m;
+                    refs.Clear();
+                    break;
+                case "TraceIdExists":
+                    returnValue = entries.Any(e => e.Trace == p["traceIdx"] && e.Account == p["cardAccountNumber"]);
+                    break;
+                case "ReversalTraceIdExists":
+                    returnValue = entries.Any(e => e.ReversalTrace == p["reversalTraceIdx"] && e.Reversed == "1" && e.Account == p["cardAccountNumber"]);
+                    refs.Clear();
+                    break;
+                case "Withdraw":
+                case "WithdrawMpesa":
+                    Post(p);
+                    break;
+                case "LogAtmRequest":
+                    requestLog.Add(string.Join("|", p.Values));
+                    break;
+                case "GetAccountMinistatement":
+                    card = CardOf(p["cardNumber"]);
+                    var latest = entries.Where(e => e.Account == (card == null ? p["cardNumber"] : card.Account)).Reverse().Take(5).Reverse();
+                    p["status"] = "1";
+                    p["statusDescription"] = JsonConvert.SerializeObject(new
+                    {
+                        Transactions = latest.Select(e => new { transactionID = e.Trace, postingDate = e.Posted.ToString("yyyy-MM-dd"), postingTime = e.Posted.ToString("HH:mm:ss"), amount = (int)-e.Amount })
+                    });
+                    refs.RemoveAt(0);
+                    break;
+                default:
+                    throw new InvalidOperationException("No operation " + op);
             }
             XElement result = new XElement(Ns + (op + "_Result"));
             if (returnValue != null)
