@@ -29,7 +29,6 @@ namespace Stubs
         readonly Dictionary<string, Account> accounts = new Dictionary<string, Account>();
         readonly Dictionary<string, decimal> charges = new Dictionary<string, decimal>();
         readonly List<Entry> entries = new List<Entry>();
-        readonly List<string> requestLog = new List<string>();
         HttpListener listener;
 
         // Data file lines: "card|number|account|holder name|Active or Blocked|Yes or No (may withdraw)|book balance|uncleared effects",
@@ -141,8 +140,7 @@ namespace Stubs
                 case "WithdrawMpesa":
                     Post(p);
                     break;
-                case "LogAtmRequest":
-                    requestLog.Add(string.Join("|", p.Values));
+                case "LogAtmRequest": // printed above, like every call
                     break;
                 case "GetAccountMinistatement":
                     card = CardOf(p["cardNumber"]);
