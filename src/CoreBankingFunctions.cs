@@ -297,6 +297,7 @@ namespace ATM_Bridge
             {
                 CommonFunctions.Logexception(err, "BookBalance");
                 err.Data.Clear();
+                throw;
             }
             return bookBalance * -1;
         }
@@ -317,6 +318,7 @@ namespace ATM_Bridge
             {
                 CommonFunctions.Logexception(err, "UnclearedEffects");
                 err.Data.Clear();
+                throw;
             }
             return unclearedEffects;
         }
@@ -333,6 +335,7 @@ namespace ATM_Bridge
             {
                 CommonFunctions.Logexception(err);
                 err.Data.Clear();
+                throw;
             }
             return exists;
         }
@@ -347,6 +350,7 @@ namespace ATM_Bridge
             {
                 CommonFunctions.Logexception(err, "ReversalTraceIdExists");
                 err.Data.Clear();
+                throw;
             }
             return exists;
         }

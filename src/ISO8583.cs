@@ -2072,6 +2072,7 @@ namespace ATM_Bridge
             {
                 CommonFunctions.Logexception(ex);
                 ex.Data.Clear();
+                mtid = "";
             }
             return mtid;
         }
@@ -2253,6 +2254,7 @@ namespace ATM_Bridge
             {
                 CommonFunctions.Logexception(ex);
                 ex.Data.Clear();
+                mtid = "";
             }
             return mtid;
         }
@@ -2397,6 +2399,8 @@ namespace ATM_Bridge
 
                             if (CommonFunctions.IsNumberValid(tempFieldLength))
                                 fieldLength = Convert.ToInt32(tempFieldLength);
+                            else
+                                throw new FormatException("Field " + (i + 1) + " has no length: " + tempFieldLength);
 
                             offset += VariableFieldLength(i + 1);
                         }
@@ -2412,7 +2416,7 @@ namespace ATM_Bridge
                         }
                         else
                         {
-                            decodedFields[arrayPosition, 4] = "";
+                            throw new FormatException("Field " + (i + 1) + " runs past the end of the message");
                         }
 
 
@@ -2426,6 +2430,7 @@ namespace ATM_Bridge
                 Console.WriteLine(ex.Message + "Request : " + clientRequest);
                 CommonFunctions.Logexception(ex);
                 ex.Data.Clear();
+                returnValue = null;
 
             }
             

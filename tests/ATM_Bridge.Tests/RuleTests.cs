@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Xunit;
 using static ATM_Bridge.ISO8583;
@@ -14,6 +15,25 @@ namespace ATM_Bridge.Tests
             Reply reply = Bank.Process(Samples.Reversal.Replace("4299347600009663", "1234567891011121"));
             Assert.Equal("400", reply.Field(39));
             Assert.Equal(50000, Bank.Balance("1234567891011121"));
+        }
+
+        [Fact]
+        public void ARequestThatEndsInsideAFieldOrHasNoFieldLengthGetsNoReplyAndIsNotPosted()
+        {
+            Bank.Start();
+            Assert.Equal("", Bank.Process(Samples.WithdrawalCoopAtm.Substring(0, Samples.WithdrawalCoopAtm.Length - 10)).Text);
+            Assert.Equal("", Bank.Process(Samples.WithdrawalCoopAtm.Replace("40BANDARI001", "4XBANDARI001")).Text);
+            Assert.Equal(50000, Bank.Balance("1234567891011121"));
+        }
+
+        [Fact]
+        public void TraceLookupsThatFailAreNotTakenAsNotPosted()
+        {
+            // Core banking unreachable: "not found" would let the withdrawal or the reversal be posted again.
+            File.WriteAllLines(Path.Combine(Bank.Folder, "Settings.txt"), new[] { "127.0.0.2", "5001", "127.0.0.1", "atm_service", "test", "", "127.0.0.1", Bank.FreePort().ToString(), "BC140", "LIVE" });
+            CoreBankingFunctions bank = new CoreBankingFunctions();
+            Assert.ThrowsAny<Exception>(() => bank.TraceIdExists("271537", "0101000123", 1500));
+            Assert.ThrowsAny<Exception>(() => bank.ReversalTraceIdExists("244890", "0101000456", 10000));
         }
 
         [Fact]
