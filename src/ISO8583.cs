@@ -2275,7 +2275,7 @@ namespace ATM_Bridge
             var consoleOut = new StringBuilder();
             var logFile = new StringBuilder();
 
-            var cardNo = _atmCardNo;
+            var cardNo = Masked(_atmCardNo);
             var accNo = lci.LinkedAccountNumber;
             var names = lci.CardHolderName;
             var date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffffff");
@@ -2286,8 +2286,8 @@ namespace ATM_Bridge
 
             var mtdesc = RequestDescription(mSGTYPE) + mtDesc;
 
-            logFile.AppendLine(clientRequest);
-            consoleOut.AppendLine(clientRequest);
+            logFile.AppendLine(Masked(clientRequest));
+            consoleOut.AppendLine(Masked(clientRequest));
 
             logFile.AppendLine("<Transaction name=\"" + mtdesc + "\">");
             logFile.AppendLine("\t<Date>" + date + "</Date>");
@@ -2306,7 +2306,7 @@ namespace ATM_Bridge
 
             for (var i = 0; i < _totalFields; i++)
             {
-                logFile.AppendLine("\t\t<field id= \"" + fieldsPresent[i, 0] + "\" value= \"" + fieldsPresent[i, 4] + "\"/>");
+                logFile.AppendLine("\t\t<field id= \"" + fieldsPresent[i, 0] + "\" value= \"" + Masked(fieldsPresent[i, 4]) + "\"/>");
                 if (fieldsPresent[i, 0] == "39" && !request)
                 {
                     var sts = "";
@@ -2343,6 +2343,16 @@ namespace ATM_Bridge
             Console.ForegroundColor = prevConsColor;
 
             CommonFunctions.WriteLog(CommonFunctions.LogFileName, logFile.ToString());
+        }
+
+        // The text as the log shows it: the card number as its first six and last four digits, the track data hidden.
+        private string Masked(string text)
+        {
+            if (text != null && _transaction2Data.Length > 0)
+                text = text.Replace(_transaction2Data, new string('*', _transaction2Data.Length));
+            if (text != null && _atmCardNo.Length > 10)
+                text = text.Replace(_atmCardNo, _atmCardNo.Substring(0, 6) + new string('*', _atmCardNo.Length - 10) + _atmCardNo.Substring(_atmCardNo.Length - 4));
+            return text;
         }
 
         public string[,] DecodeRequest(string clientRequest, bool request)

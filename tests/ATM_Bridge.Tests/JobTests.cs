@@ -169,15 +169,18 @@ namespace ATM_Bridge.Tests
             Assert.Contains("Transaction\tCash Withdrawal - Visa ATM Request", console);
             Assert.Contains("Transaction\tCash Withdrawal - Visa ATM Response", console);
             string log = File.ReadAllText(CommonFunctions.LogFileName).Substring((int)logged);
-            Assert.Contains(Samples.WithdrawalVisaAtm + Environment.NewLine + "<Transaction name=\"Cash Withdrawal - Visa ATM Request\">", log);
-            Assert.Contains(reply.Text + Environment.NewLine + "<Transaction name=\"Cash Withdrawal - Visa ATM Response\">", log);
+            Assert.Contains(Masked(Samples.WithdrawalVisaAtm) + Environment.NewLine + "<Transaction name=\"Cash Withdrawal - Visa ATM Request\">", log);
+            Assert.Contains(Masked(reply.Text) + Environment.NewLine + "<Transaction name=\"Cash Withdrawal - Visa ATM Response\">", log);
+            // The card number shows as its first six and last four digits, the track data not at all.
+            Assert.Contains("\tCard\t123456******1121", console);
+            Assert.DoesNotContain(Card, log);
         }
 
         [Fact]
         public async Task Job15_OfflineSampleRunPostsTheSampleOnce()
         {
             // As a user starts it: ATM_Bridge.exe test, in a folder with the Settings.txt.
-            Process bridge = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(ISO8583).Assembly.Location + "\" test") { WorkingDirectory = Bank.Folder, UseShellExecute = false, RedirectStandardOutput = true });
+            Process bridge = StartBridge("test");
             try
             {
                 Task<string> output = bridge.StandardOutput.ReadToEndAsync();
@@ -199,6 +202,17 @@ namespace ATM_Bridge.Tests
             string cipher = Security.Encrypt("4299347600009663", true);
             Assert.NotEqual("4299347600009663", cipher);
             Assert.Equal("4299347600009663", Security.Decrypt(cipher, true));
+        }
+
+        // Starts ATM_Bridge.exe as a user does, in the folder with the Settings.txt.
+        static Process StartBridge(string arguments)
+        {
+            return Process.Start(new ProcessStartInfo("mono", "\"" + typeof(ISO8583).Assembly.Location + "\" " + arguments) { WorkingDirectory = Bank.Folder, UseShellExecute = false, RedirectStandardOutput = true });
+        }
+
+        static string Masked(string message)
+        {
+            return message.Replace(Card + "=19062211000080900000", new string('*', 37)).Replace(Card, "123456******1121");
         }
 
         static Reply AssertPosted(string request, string mti, double balance)
