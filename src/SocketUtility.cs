@@ -63,10 +63,11 @@ namespace ATM_Bridge
                 IPEndPoint ipServerEp = new IPEndPoint(IPAddress.Parse(IpAddressServerEp), PortNumber);
                 Console.WriteLine("setting up connection requirements to transmaster - {0} ...", IpAddressLocalEp);
                 IPEndPoint ipLocalEp = new IPEndPoint(IPAddress.Parse(IpAddressLocalEp), SocketUtility.PortNumber);
-                _client = new TcpClient(ipLocalEp);
+                _client = new TcpClient(ipLocalEp.AddressFamily);
+                _client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                _client.Client.Bind(ipLocalEp);
                 if (!_client.Connected)
                 {
-                    _client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     _client.Connect(ipServerEp);
                 }
                 NetworkStream clientStream = _client.GetStream();
@@ -98,7 +99,7 @@ namespace ATM_Bridge
                         readBytes = 0;
                         try
                         {
-                            readBytes = clientStream.Read(bytes, 0, 4096); //incoming request
+                            readBytes = ReadMessage(clientStream, bytes); //incoming request
                         }
                         catch
                         {
@@ -115,6 +116,7 @@ namespace ATM_Bridge
                             if (NetworkFailure >= 10)
                                 NetworkFailure = 0;
 
+                            _client.Close();
                             return;
                         }
                         else
@@ -126,8 +128,11 @@ namespace ATM_Bridge
                             {
                                 Console.WriteLine("Echo Test Detected: " + request);
                                 sendBytes = asciiEncoding.GetBytes(iso8085.EchoReply(request));
-                                clientStream.Write(sendBytes, 0, sendBytes.Length);
-                                clientStream.Flush();
+                                lock (_atmRequest)
+                                {
+                                    clientStream.Write(sendBytes, 0, sendBytes.Length);
+                                    clientStream.Flush();
+                                }
                                 continue;
                             }
                             else
@@ -142,12 +147,16 @@ namespace ATM_Bridge
                                     if (NetworkFailure >= 10)
                                         NetworkFailure = 0;
 
+                                    _client.Close();
                                     return;
                                 }
                                 resp = iso8085.EncodeResponse(request);
                                 sendBytes = asciiEncoding.GetBytes(resp);
-                                clientStream.Write(sendBytes, 0, sendBytes.Length);
-                                clientStream.Flush();
+                                lock (_atmRequest)
+                                {
+                                    clientStream.Write(sendBytes, 0, sendBytes.Length);
+                                    clientStream.Flush();
+                                }
                                 iso8085.DecodeRequest(resp, false);
                             }
                         }
@@ -169,7 +178,7 @@ namespace ATM_Bridge
                     _client.Close();
                     _client = null;
                 }
-                Console.WriteLine("Not Connected To Transmaster :" + IPAddress.Parse(IpAddressLocalEp) + " " + SocketUtility.PortNumber.ToString());
+                Console.WriteLine("Not Connected To Transmaster :" + IpAddressLocalEp + " " + SocketUtility.PortNumber.ToString());
                 CommonFunctions.WriteLog(CommonFunctions.LogFileName, DateTime.Now.ToString() + "\tNot Connected To Transmaster\n");
 
                 CommonFunctions.Logexception(exp);
@@ -211,7 +220,7 @@ namespace ATM_Bridge
                 int readBytes = 0;
                 try
                 {
-                    readBytes = clientStream.Read(byteBuffer, 0, 4096);
+                    readBytes = ReadMessage(clientStream, byteBuffer);
                 }
                 catch
                 {
@@ -235,6 +244,7 @@ namespace ATM_Bridge
                     if (CoopBankPortClosed >= 20)
                         CoopBankPortClosed = 0;
 
+                    _client.Close();
                     return false;
                 }
 
@@ -275,6 +285,24 @@ namespace ATM_Bridge
             return f;
         }
 
+        /// <summary>
+        /// Reads one message: its 4-digit length prefix, then as many bytes as that gives; 0 when the switch closed the connection.
+        /// </summary>
+        private static int ReadMessage(NetworkStream clientStream, byte[] bytes)
+        {
+            int readBytes = 0, length = 4;
+            while (readBytes < length)
+            {
+                int n = clientStream.Read(bytes, readBytes, length - readBytes);
+                if (n == 0)
+                    return 0;
+                readBytes += n;
+                if (readBytes == 4)
+                    length = 4 + int.Parse(Encoding.ASCII.GetString(bytes, 0, 4));
+            }
+            return readBytes;
+        }
+
         void EchoSender()
         {
             while (true)
@@ -291,8 +319,11 @@ namespace ATM_Bridge
                         string signonMessage = iso8085.AuthenticationRequest();
 
                         sendBytes = asciiEncoding.GetBytes(signonMessage);
-                        clientStream.Write(sendBytes, 0, sendBytes.Length);
-                        clientStream.Flush();
+                        lock (_atmRequest)
+                        {
+                            clientStream.Write(sendBytes, 0, sendBytes.Length);
+                            clientStream.Flush();
+                        }
 
                         Console.ForegroundColor = ConsoleColor.Green;
                         Console.WriteLine("Sent echo to switch\n" + signonMessage);

@@ -33,6 +33,68 @@ namespace ATM_Bridge.Tests
         }
 
         [Fact]
+        public void Job01_ReadsEachRequestByItsLengthPrefix()
+        {
+            string[] replies = null;
+            RunSwitch(stream =>
+            {
+                stream.ReadTimeout = 10000;
+                Write(stream, Samples.BalanceInquiry.Substring(0, 100));
+                System.Threading.Thread.Sleep(500);
+                Write(stream, Samples.BalanceInquiry.Substring(100));
+                Write(stream, Samples.MiniStatement + Samples.BalanceInquiry);
+                replies = new[] { Read(stream), Read(stream), Read(stream) };
+                return "";
+            });
+            Assert.Equal(new[] { "1110", "1110", "1110" }, Array.ConvertAll(replies, reply => reply.Substring(4, 4)));
+            Assert.Contains("0001KESC", replies[0]);
+            Assert.Contains("|21|2000.00     |KES|989001 ", replies[1]);
+        }
+
+        [Fact]
+        public void Job01_ReconnectsFromTheSameLocalEndPointWhenTheSwitchCloses()
+        {
+            int port = Bank.FreePort();
+            string[] settings = File.ReadAllLines(Path.Combine(Bank.Folder, "Settings.txt"));
+            settings[1] = port.ToString();
+            File.WriteAllLines(Path.Combine(Bank.Folder, "Settings.txt"), settings);
+            TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.2"), port);
+            listener.Start();
+            Process bridge = StartBridge("");
+            try
+            {
+                for (int connection = 0; connection < 2; connection++)
+                {
+                    Task<TcpClient> accepted = listener.AcceptTcpClientAsync();
+                    Assert.True(accepted.Wait(15000), "connection " + connection);
+                    using (TcpClient client = accepted.Result)
+                    {
+                        Assert.Equal(new IPEndPoint(IPAddress.Loopback, port), client.Client.RemoteEndPoint);
+                        Assert.Equal("1804", Read(client.GetStream()).Substring(4, 4));
+                    }
+                }
+            }
+            finally
+            {
+                listener.Stop();
+                bridge.Kill();
+            }
+        }
+
+        [Fact]
+        public void Job01_ABadLocalAddressIsReportedBeforeTheRestart()
+        {
+            string[] settings = File.ReadAllLines(Path.Combine(Bank.Folder, "Settings.txt"));
+            settings[2] = "no-address";
+            File.WriteAllLines(Path.Combine(Bank.Folder, "Settings.txt"), settings);
+            Process bridge = StartBridge("");
+            Task<string> output = bridge.StandardOutput.ReadToEndAsync();
+            if (!bridge.WaitForExit(20000))
+                bridge.Kill();
+            Assert.Contains("Not Connected To Transmaster :no-address", output.Result);
+        }
+
+        [Fact]
         public void Job02_EchoTestGetsA1814ReplyWhosePrefixMatchesItsLength()
         {
             string reply = RunSwitch(stream =>
