@@ -371,7 +371,7 @@ namespace ATM_Bridge
         public double ChargesTotalAmount(int transactionType, double amount)
         {
             double totalCharges = 0;
-            totalCharges = (double)atmService.ChargesTotalAmount(15, (decimal)amount);
+            totalCharges = (double)atmService.ChargesTotalAmount(transactionType, (decimal)amount);
             return totalCharges;
         }
         public void RequestAuditTrail(string processingCode, string transactionAmount, string cardholderBilling, string transmissionDateTime, string conversionRate, string systemTraceAuditNo, string dateTimeLocal, string expiryDate, string posEntryMode, string functionCode, string posCaptureCode, string transactionFee, string settlementFee, string settlementProcessingFee, string acquiringInstitutionIdCode, string forwardingInstitutionIdCode, string transaction2Data, string retrievalReferenceNo, string authorisationIdResponse, string responseCode, string cardAcceptorTerminalId, string cardAcceptorIdCode, string cardAcceptorNameLocation, string additionalDataPrivate, string transactionCurrencyCode, string settlementCurrencyCode, string cardholderBillingCurCode, string responseIndicator, string serviceIndicator, string replacementAmounts, string receivingInstitutionIdCode, string accountIdentification2, string accountNo, string transactionType, string bitmapHexa, string bitmapBinary)

@@ -1657,7 +1657,7 @@ namespace ATM_Bridge
                         mtid = MtidResponseAirtimeTopup;
                         break;
                     case EBALANCE.BalPosCashDeposit:
-                        mtid = MtidResponseReversalRequest;
+                        mtid = MtidResponsePos;
                         break;
                     default:
                         mtid = request.Substring(4, 2) + "10";
@@ -2024,7 +2024,10 @@ namespace ATM_Bridge
                                 ledgerBalanceAT = Convert.ToDouble(ledgerBalanceAT.ToString().Substring(0, ledgerBalanceAT.ToString().IndexOf(".")));
 
                             if (fieldsPresent[i, 0] == "44")
+                            {
                                 fieldsPresent[i, 4] = "Balance Available: " + ledgerBalanceAT.ToString() + "\nLedger Amount: " + freeFundsAT.ToString();
+                                bitHexa = bitHexa.Substring(0, bitHexa.Length - 2) + fieldsPresent[i, 4].Length.ToString("00");
+                            }
 
                             bitHexa += fieldsPresent[i, 4];
                         }
@@ -2051,7 +2054,10 @@ namespace ATM_Bridge
                             ledgerBalanceAT = Convert.ToDouble(ledgerBalanceAT.ToString().Substring(0, ledgerBalanceAT.ToString().IndexOf(".")));
 
                         if (fieldsPresent[i, 0] == "44")
+                        {
                             fieldsPresent[i, 4] = "Balance Available: " + ledgerBalanceAT.ToString() + "\nLedger Amount: " + freeFundsAT.ToString();
+                            bitHexa = bitHexa.Substring(0, bitHexa.Length - 2) + fieldsPresent[i, 4].Length.ToString("00");
+                        }
 
                         bitHexa += fieldsPresent[i, 4];
                     }

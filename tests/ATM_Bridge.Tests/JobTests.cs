@@ -112,6 +112,12 @@ namespace ATM_Bridge.Tests
             Assert.Equal("1110", reply.Mti);
             Assert.Equal("000", reply.Field(39));
             Assert.Equal("0001KESC0000050000000002KESC0000048500000003KESC000000000000", reply.Field(54));
+
+            // With an empty field 44 (bit 44 set, before field 48), the reply's field 44 takes the balance text and its own length.
+            int field48 = Samples.BalanceInquiry.IndexOf("009AF01O2222");
+            reply = Bank.Process("0288" + Samples.BalanceInquiry.Substring(4, 14) + "F" + Samples.BalanceInquiry.Substring(19, field48 - 19) + "00" + Samples.BalanceInquiry.Substring(field48));
+            Assert.StartsWith("Balance Available: ", reply.Field(44));
+            Assert.Equal("0001KESC0000050000000002KESC0000048500000003KESC000000000000", reply.Field(54));
         }
 
         [Fact]
@@ -179,7 +185,7 @@ namespace ATM_Bridge.Tests
         [Theory]
         [InlineData(Samples.PosCashWithdrawal, "1110", -230, "Pos-cash Withdrawal")]
         [InlineData(Samples.PosPurchaseWithCashBack, "1110", -1, "Pos-purch W Cashback")]
-        [InlineData(Samples.PosCashDeposit, "1430", 1, "Pos-cash Deposit")]
+        [InlineData(Samples.PosCashDeposit, "1110", 1, "Pos-cash Deposit")]
         [InlineData(Samples.PosBenefitCashWithdrawal, "1110", -1, "Pos-beneficial Cash W/d")]
         [InlineData(Samples.PosCashDepositToCard, "1110", 1, "Pos-cash Deposit Card")]
         [InlineData(Samples.PosMBanking, "1110", -1, "Pos-mbanking")]
@@ -217,6 +223,8 @@ namespace ATM_Bridge.Tests
             Assert.Equal("116", Bank.Process(Samples.WithdrawalCoopAtm.Replace(Card, "4299336300063450").Replace("000000150000", "000000500000")).Field(39));
             string withoutTrace = Samples.WithdrawalCoopAtm.Substring(0, 10) + "5" + Samples.WithdrawalCoopAtm.Substring(11).Replace("271537150906", "150906");
             Assert.Equal("111", Bank.Process(withoutTrace).Field(39));
+            // 2800.00 free on 4299336300063450 covers 2760.00, but not with the 50.00 charge of an own ATM withdrawal (type 2).
+            Assert.Equal("116", Bank.Process(Samples.WithdrawalCoopAtm.Replace(Card, "4299336300063450").Replace("000000150000", "000000276000")).Field(39));
             Assert.Equal(10000, Bank.Balance("5555000000000001"));
             Assert.Equal(3000, Bank.Balance("4299336300063450"));
             Assert.Equal(50000, Bank.Balance(Card));
