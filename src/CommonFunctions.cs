@@ -39,7 +39,7 @@ namespace ATM_Bridge
                 string[] words = sentence.Split(" ".ToCharArray());
                 sentence = "";
                 foreach (string s in words)
-                    sentence = sentence + s.Substring(0, 1).ToUpper() + s.Substring(1).ToLower() + " ";
+                    sentence = sentence + (s.Length > 0 ? s.Substring(0, 1).ToUpper() + s.Substring(1).ToLower() : "") + " ";
             }
             catch (Exception exception)
             {

@@ -79,7 +79,7 @@ namespace ATM_Bridge
                 rds.EnforceConstraints = true;
                 if (m_db.State != ConnectionState.Open)
                     m_db.Open();
-                SqlDataAdapter rdsTran = new SqlDataAdapter(vSql, m_connectionString);
+                SqlDataAdapter rdsTran = new SqlDataAdapter(vSql, m_db);
                 rdsTran.AcceptChangesDuringFill = true;
                 rdsTran.Fill(rds);
             }

@@ -2645,7 +2645,7 @@ namespace ATM_Bridge
                         {
                             _atmMpesaTransactionDescription = decodedFields[i, 4];
                         }
-                        if (decodedFields[i, 0] == "103")
+                        if (decodedFields[i, 0] == "100")
                         {
                             _receivingInstitutionIdCode = decodedFields[i, 4];
                         }
