@@ -52,7 +52,7 @@ namespace ATM_Bridge.Tests
         }
 
         [Fact]
-        public void Job01_ReconnectsFromTheSameLocalEndPointWhenTheSwitchCloses()
+        public async Task Job01_ReconnectsFromTheSameLocalEndPointWhenTheSwitchCloses()
         {
             int port = Bank.FreePort();
             string[] settings = File.ReadAllLines(Path.Combine(Bank.Folder, "Settings.txt"));
@@ -66,8 +66,8 @@ namespace ATM_Bridge.Tests
                 for (int connection = 0; connection < 2; connection++)
                 {
                     Task<TcpClient> accepted = listener.AcceptTcpClientAsync();
-                    Assert.True(accepted.Wait(15000), "connection " + connection);
-                    using (TcpClient client = accepted.Result)
+                    Assert.True(await Task.WhenAny(accepted, Task.Delay(15000)) == accepted, "connection " + connection);
+                    using (TcpClient client = await accepted)
                     {
                         Assert.Equal(new IPEndPoint(IPAddress.Loopback, port), client.Client.RemoteEndPoint);
                         Assert.Equal("1804", Read(client.GetStream()).Substring(4, 4));
@@ -82,7 +82,7 @@ namespace ATM_Bridge.Tests
         }
 
         [Fact]
-        public void Job01_ABadLocalAddressIsReportedBeforeTheRestart()
+        public async Task Job01_ABadLocalAddressIsReportedBeforeTheRestart()
         {
             string[] settings = File.ReadAllLines(Path.Combine(Bank.Folder, "Settings.txt"));
             settings[2] = "no-address";
@@ -91,7 +91,7 @@ namespace ATM_Bridge.Tests
             Task<string> output = bridge.StandardOutput.ReadToEndAsync();
             if (!bridge.WaitForExit(20000))
                 bridge.Kill();
-            Assert.Contains("Not Connected To Transmaster :no-address", output.Result);
+            Assert.Contains("Not Connected To Transmaster :no-address", await output);
         }
 
         [Fact]
