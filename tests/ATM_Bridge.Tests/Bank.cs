@@ -23,6 +23,15 @@ namespace ATM_Bridge.Tests
             File.WriteAllLines(Path.Combine(Folder, "Settings.txt"), new[] { "127.0.0.2", "5001", "127.0.0.1", "atm_service", "test", "", "127.0.0.1", port.ToString(), "BC140", "LIVE" });
         }
 
+        // Sets one line of the Settings.txt that Start wrote.
+        public static void Setting(int line, string value)
+        {
+            string path = Path.Combine(Folder, "Settings.txt");
+            string[] settings = File.ReadAllLines(path);
+            settings[line] = value;
+            File.WriteAllLines(path, settings);
+        }
+
         public static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);

@@ -55,9 +55,7 @@ namespace ATM_Bridge.Tests
         public async Task Job01_ReconnectsFromTheSameLocalEndPointWhenTheSwitchCloses()
         {
             int port = Bank.FreePort();
-            string[] settings = File.ReadAllLines(Path.Combine(Bank.Folder, "Settings.txt"));
-            settings[1] = port.ToString();
-            File.WriteAllLines(Path.Combine(Bank.Folder, "Settings.txt"), settings);
+            Bank.Setting(1, port.ToString());
             TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.2"), port);
             listener.Start();
             Process bridge = StartBridge("");
@@ -84,9 +82,7 @@ namespace ATM_Bridge.Tests
         [Fact]
         public async Task Job01_ABadLocalAddressIsReportedBeforeTheRestart()
         {
-            string[] settings = File.ReadAllLines(Path.Combine(Bank.Folder, "Settings.txt"));
-            settings[2] = "no-address";
-            File.WriteAllLines(Path.Combine(Bank.Folder, "Settings.txt"), settings);
+            Bank.Setting(2, "no-address");
             Process bridge = StartBridge("");
             Task<string> output = bridge.StandardOutput.ReadToEndAsync();
             if (!bridge.WaitForExit(20000))

@@ -30,7 +30,8 @@ namespace ATM_Bridge.Tests
         public void TraceLookupsThatFailAreNotTakenAsNotPosted()
         {
             // Core banking unreachable: "not found" would let the withdrawal or the reversal be posted again.
-            File.WriteAllLines(Path.Combine(Bank.Folder, "Settings.txt"), new[] { "127.0.0.2", "5001", "127.0.0.1", "atm_service", "test", "", "127.0.0.1", Bank.FreePort().ToString(), "BC140", "LIVE" });
+            Bank.Start();
+            Bank.Setting(7, Bank.FreePort().ToString());
             CoreBankingFunctions bank = new CoreBankingFunctions();
             Assert.ThrowsAny<Exception>(() => bank.TraceIdExists("271537", "0101000123", 1500));
             Assert.ThrowsAny<Exception>(() => bank.ReversalTraceIdExists("244890", "0101000456", 10000));
