@@ -27,7 +27,7 @@ namespace ATM_Bridge
         Thread _echoesOnly = null;
 
         Semaphore _atmRequest = new Semaphore(1, 1);
-        ISO8583 iso8085 = new ISO8583();
+        ISO8583 iso8583 = new ISO8583();
 
         public SocketUtility()
         {
@@ -124,10 +124,10 @@ namespace ATM_Bridge
                             request = asciiEncoding.GetString(bytes, 0, readBytes);
                             _queryNo = _queryNo + 1;
                             string resp = "";
-                            if (iso8085.EchoRequest(request))
+                            if (iso8583.EchoRequest(request))
                             {
                                 Console.WriteLine("Echo Test Detected: " + request);
-                                sendBytes = asciiEncoding.GetBytes(iso8085.EchoReply(request));
+                                sendBytes = asciiEncoding.GetBytes(iso8583.EchoReply(request));
                                 lock (_atmRequest)
                                 {
                                     clientStream.Write(sendBytes, 0, sendBytes.Length);
@@ -150,14 +150,14 @@ namespace ATM_Bridge
                                     _client.Close();
                                     return;
                                 }
-                                resp = iso8085.EncodeResponse(request);
+                                resp = iso8583.EncodeResponse(request);
                                 sendBytes = asciiEncoding.GetBytes(resp);
                                 lock (_atmRequest)
                                 {
                                     clientStream.Write(sendBytes, 0, sendBytes.Length);
                                     clientStream.Flush();
                                 }
-                                iso8085.DecodeRequest(resp, false);
+                                iso8583.DecodeRequest(resp, false);
                             }
                         }
                     }
@@ -207,7 +207,7 @@ namespace ATM_Bridge
                 ASCIIEncoding asciiEncoding = new ASCIIEncoding();
                 string request = "";
 
-                string signonMessage = iso8085.AuthenticationRequest();
+                string signonMessage = iso8583.AuthenticationRequest();
                 Console.ForegroundColor = ConsoleColor.Yellow;
                 Console.WriteLine("Sent signon info to switch IP : " + IpAddressServerEp + " Port: " + SocketUtility.PortNumber.ToString() + " : " + signonMessage + "\n");
                 CommonFunctions.WriteLog(CommonFunctions.LogFileName, DateTime.Now.ToString() + "\tSent signon info to switch: IP: " + IpAddressServerEp + " Port: " + SocketUtility.PortNumber.ToString() + " : " + signonMessage + "\n");
@@ -316,7 +316,7 @@ namespace ATM_Bridge
                         _echoRequest.WaitOne();
 
                         Byte[] sendBytes;
-                        string signonMessage = iso8085.AuthenticationRequest();
+                        string signonMessage = iso8583.AuthenticationRequest();
 
                         sendBytes = asciiEncoding.GetBytes(signonMessage);
                         lock (_atmRequest)

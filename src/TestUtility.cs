@@ -24,7 +24,7 @@ namespace ATM_Bridge
         Thread _echoesOnly = null;
 
         Semaphore _atmRequest = new Semaphore(1, 1);
-        ISO8583 iso8085 = new ISO8583();
+        ISO8583 iso8583 = new ISO8583();
 
         public TestUtility()
         {
@@ -75,9 +75,9 @@ namespace ATM_Bridge
                     request = SampleRequest;
 
                     _queryNo = _queryNo + 1;
-                    string resp = iso8085.EncodeResponse(request);
+                    string resp = iso8583.EncodeResponse(request);
                     Console.WriteLine("Start resp dec\t{0}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffffff"));
-                    iso8085.DecodeRequest(resp, false);
+                    iso8583.DecodeRequest(resp, false);
                     Console.WriteLine("Done resp dec\t{0}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffffff"));
                     System.Threading.Thread.Sleep(2000);
                 }
