@@ -1665,23 +1665,23 @@ namespace ATM_Bridge
                 }
                 string response = mtid;
 
-                int bit54Start = 54;
-                oldBinary = oldBinary.Substring(0, bit54Start - 1) + "1" + oldBinary.Substring(bit54Start, oldBinary.Length - bit54Start);
+                int bitNumber = 54;
+                oldBinary = oldBinary.Substring(0, bitNumber - 1) + "1" + oldBinary.Substring(bitNumber, oldBinary.Length - bitNumber);
                 if (balanceType == EBALANCE.BalMPesaWithdrawal || balanceType == EBALANCE.BalAirtimeTopup)
                 {
-                    bit54Start = 50;
-                    oldBinary = oldBinary.Substring(0, bit54Start - 1) + "0" + oldBinary.Substring(bit54Start, oldBinary.Length - bit54Start);
-                    bit54Start = 98;
-                    oldBinary = oldBinary.Substring(0, bit54Start - 1) + "0" + oldBinary.Substring(bit54Start, oldBinary.Length - bit54Start);
-                    bit54Start = 103;
-                    oldBinary = oldBinary.Substring(0, bit54Start - 1) + "0" + oldBinary.Substring(bit54Start, oldBinary.Length - bit54Start);
-                    bit54Start = 104;
-                    oldBinary = oldBinary.Substring(0, bit54Start - 1) + "0" + oldBinary.Substring(bit54Start, oldBinary.Length - bit54Start);
+                    bitNumber = 50;
+                    oldBinary = oldBinary.Substring(0, bitNumber - 1) + "0" + oldBinary.Substring(bitNumber, oldBinary.Length - bitNumber);
+                    bitNumber = 98;
+                    oldBinary = oldBinary.Substring(0, bitNumber - 1) + "0" + oldBinary.Substring(bitNumber, oldBinary.Length - bitNumber);
+                    bitNumber = 103;
+                    oldBinary = oldBinary.Substring(0, bitNumber - 1) + "0" + oldBinary.Substring(bitNumber, oldBinary.Length - bitNumber);
+                    bitNumber = 104;
+                    oldBinary = oldBinary.Substring(0, bitNumber - 1) + "0" + oldBinary.Substring(bitNumber, oldBinary.Length - bitNumber);
                 }
                 if (balanceType == EBALANCE.BalPosNormalPurchase)
                 {
-                    bit54Start = 104;
-                    oldBinary = oldBinary.Substring(0, bit54Start - 1) + "1" + oldBinary.Substring(bit54Start, oldBinary.Length - bit54Start);
+                    bitNumber = 104;
+                    oldBinary = oldBinary.Substring(0, bitNumber - 1) + "1" + oldBinary.Substring(bitNumber, oldBinary.Length - bitNumber);
                 }
 
 
@@ -2265,7 +2265,7 @@ namespace ATM_Bridge
             return mtid;
         }
 
-        private EMSGTYPE GetThisRequetMessageType(string clientRequest)
+        private EMSGTYPE GetThisRequestMessageType(string clientRequest)
         {
             var msgType = GetMessageType(_procCode.Substring(0, 2), _fld41, _fld42, _fld94);
             if (msgType == EMSGTYPE.MtUnknown)
@@ -2662,7 +2662,7 @@ namespace ATM_Bridge
                 if (request)
                 {
                     _lci = crbf.GetLinkedCardInfo(_atmCardNo);
-                    _isoMessageType = GetThisRequetMessageType(clientRequest);
+                    _isoMessageType = GetThisRequestMessageType(clientRequest);
                     
                 }
 
