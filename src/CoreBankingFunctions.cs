@@ -4,20 +4,20 @@ using System.Collections.Generic;
 using ATM_Bridge.ATMWebReference;
 namespace ATM_Bridge
 {
-    public class CoreBankingFunctions : object
+    public class CoreBankingFunctions
     {
 
-        private System.Net.NetworkCredential cd;
-        private AtmProxySetup ss = new AtmProxySetup();
+        private System.Net.NetworkCredential credential;
+        private AtmProxySetup setup = new AtmProxySetup();
         private ATMBridge atmService = new ATMBridge();
 
         public CoreBankingFunctions()
         {
-            ss.GetConfigs(@"Settings.txt");
-            cd = new System.Net.NetworkCredential(ss.User, ss.Pass, ss.Domain);
-            atmService.Url = string.Format("http://{0}:{1}/{2}/WS/{3}/Codeunit/ATMBridge", ss.Server, ss.Port, ss.Instance, ss.CompanyName);
+            setup.GetConfigs(@"Settings.txt");
+            credential = new System.Net.NetworkCredential(setup.User, setup.Pass, setup.Domain);
+            atmService.Url = string.Format("http://{0}:{1}/{2}/WS/{3}/Codeunit/ATMBridge", setup.Server, setup.Port, setup.Instance, setup.CompanyName);
             atmService.PreAuthenticate = true;
-            atmService.Credentials = cd;
+            atmService.Credentials = credential;
         }
 
         public LinkedCardInfo GetLinkedCardInfo(string cardNumber)
@@ -28,7 +28,7 @@ namespace ATM_Bridge
             string status = "0";
             Console.WriteLine("Begin\t{0}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffffff"));
             atmService.GetLinkedCardInfo(cardNumber, ref linkedAccountNumber, ref accountCanWithdraw, ref cardHolderName, ref status);
-            LinkedCardInfo LCI = new LinkedCardInfo
+            LinkedCardInfo lci = new LinkedCardInfo
             {
                 LinkedAccountNumber = linkedAccountNumber,
                 CardHolderName = cardHolderName,
@@ -36,7 +36,7 @@ namespace ATM_Bridge
                 Status = int.Parse(status)
             };
             Console.WriteLine("Done\t{0}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffffff"));
-            return LCI;
+            return lci;
         }
 
         public void Withdraw(LinkedCardInfo lci, double charges, string tranType, string processCode, string tranDate, string tranTime, string termId, string trace, string reversalTraceId, string cardNumber, string custAcctTo, string transactionDescription, double amount, string atmLocation, string cardAcceptorterminalId, ref double availableAmount, ref double ledgerAmount, ref string narrative, ref int returnCode, ref int retError, ref string errorMessage, bool isReversal, int iTransType, string isCoopBankAtm, string refNo)
