@@ -1729,7 +1729,7 @@ namespace ATM_Bridge
                             case EBALANCE.BalUtilityPayment:
                                 crbf.Withdraw(_lci, crbf.ChargesTotalAmount(2, _atmAmount), "AW", "1.00", DateDDMMYY, TimeHHMMSS, _atmUnitId.ToUpper(), _atmTraceId.ToUpper(), _atmTraceIdRev.ToUpper(), _atmCardNo.ToUpper(), "", "UTILITY PAYMENT", _atmAmount, _atmLocation, _cardAcceptorTerminalId, ref ledgerBalanceAT, ref freeFundsAT, ref tranFeeS, ref facility, ref transactionTypeX, ref transactionComments, false, 5, IsCoopBank, _retrievalReferenceNo);
                                 _finalReturnValue = facility.ToString();
-                                _returnCodeFromDb = Convert.ToInt32(facility);
+                                _returnCodeFromDb = facility;
                                 _transactionTypeX = 2;
                                 freeFunds = freeFundsAT * 100;
                                 ledgerBalance = ledgerBalanceAT * 100;
@@ -1737,7 +1737,7 @@ namespace ATM_Bridge
                             case EBALANCE.BalCashWithdrawalCoop:
                                 crbf.Withdraw(_lci, crbf.ChargesTotalAmount(2, _atmAmount), "AW", "1.00", DateDDMMYY, TimeHHMMSS, _atmUnitId.ToUpper(), _atmTraceId.ToUpper(), _atmTraceIdRev.ToUpper(), _atmCardNo.ToUpper(), "", "CASH W/D - COOP BANK", _atmAmount, _atmLocation, _cardAcceptorTerminalId, ref ledgerBalanceAT, ref freeFundsAT, ref tranFeeS, ref facility, ref transactionTypeX, ref transactionComments, false, 2, IsCoopBank, _retrievalReferenceNo);
                                 _finalReturnValue = facility.ToString();
-                                _returnCodeFromDb = Convert.ToInt32(facility);
+                                _returnCodeFromDb = facility;
                                 _transactionTypeX = 2;
                                 freeFunds = freeFundsAT * 100;
                                 ledgerBalance = ledgerBalanceAT * 100;
@@ -1754,7 +1754,7 @@ namespace ATM_Bridge
                                     _transactionTypeX = 3;
                                 }
                                 _finalReturnValue = facility.ToString();
-                                _returnCodeFromDb = Convert.ToInt32(facility);
+                                _returnCodeFromDb = facility;
                                 freeFunds = freeFundsAT * 100;
                                 ledgerBalance = ledgerBalanceAT * 100;
                                 break;
@@ -1762,7 +1762,7 @@ namespace ATM_Bridge
                                 crbf.Withdraw(_lci, 0, "AW", "2.00", DateDDMMYY, TimeHHMMSS, _atmUnitId.ToUpper(), _atmTraceId.ToUpper(), _atmTraceIdRev.ToUpper(), _atmCardNo.ToUpper(), "", "REVERSAL", _atmAmount, _atmLocation, _cardAcceptorTerminalId, ref ledgerBalanceAT, ref freeFundsAT, ref tranFeeS, ref facility, ref transactionTypeX, ref transactionComments, true, 4, IsCoopBank, _retrievalReferenceNo);
                                 _transactionTypeX = 4;
                                 _finalReturnValue = facility.ToString();
-                                _returnCodeFromDb = Convert.ToInt32(facility);
+                                _returnCodeFromDb = facility;
                                 freeFunds = freeFundsAT * 100;
                                 ledgerBalance = ledgerBalanceAT * 100;
                                 break;
@@ -1793,10 +1793,10 @@ namespace ATM_Bridge
                                 }
                                 crbf.Withdraw(_lci, crbf.ChargesTotalAmount(2, _atmAmount), "VP", "3.00", DateDDMMYY, TimeHHMMSS, _atmUnitId.ToUpper(), _atmTraceId.ToUpper(), _atmTraceIdRev.ToUpper(), _atmCardNo.ToUpper(), "", _atmMpesaTransactionDescription, _atmAmount, _cardAcceptorTerminalId, _atmLocation, ref ledgerBalanceAT, ref freeFundsAT, ref tranFeeS, ref facility, ref transactionTypeX, ref transactionComments, false, 6, IsCoopBank, _retrievalReferenceNo);
                                 _finalReturnValue = facility.ToString();
-                                _returnCodeFromDb = Convert.ToInt32(facility);
+                                _returnCodeFromDb = facility;
                                 _transactionTypeX = 6;
-                                freeFunds = Convert.ToDouble(freeFundsAT) * 100;
-                                ledgerBalance = Convert.ToDouble(ledgerBalanceAT) * 100;
+                                freeFunds = freeFundsAT * 100;
+                                ledgerBalance = ledgerBalanceAT * 100;
                                 break;
                             case EBALANCE.BalMPesaWithdrawal:
                                 if (_atmMpesaTransactionDescription == "MPMOBILE")
@@ -1810,15 +1810,15 @@ namespace ATM_Bridge
 
                                 }
                                 _finalReturnValue = facility.ToString();
-                                _returnCodeFromDb = Convert.ToInt32(facility);
+                                _returnCodeFromDb = facility;
                                 _transactionTypeX = 5;
-                                freeFunds = Convert.ToDouble(freeFundsAT) * 100;
-                                ledgerBalance = Convert.ToDouble(ledgerBalanceAT) * 100;
+                                freeFunds = freeFundsAT * 100;
+                                ledgerBalance = ledgerBalanceAT * 100;
                                 break;
                             case EBALANCE.BalPosBenefitCashWithdrawal:
                                 crbf.Withdraw(_lci, crbf.ChargesTotalAmount(12, _atmAmount), "AW", "1.00", DateDDMMYY, TimeHHMMSS, _atmUnitId.ToUpper(), _atmTraceId.ToUpper(), _atmTraceIdRev.ToUpper(), _atmCardNo.ToUpper(), "", "POS-BENEFICIAL CASH W/D", _atmAmount, _atmLocation, _cardAcceptorTerminalId, ref ledgerBalanceAT, ref freeFundsAT, ref tranFeeS, ref facility, ref transactionTypeX, ref transactionComments, false, 12, IsCoopBank, _retrievalReferenceNo);
                                 _finalReturnValue = facility.ToString();
-                                _returnCodeFromDb = Convert.ToInt32(facility);
+                                _returnCodeFromDb = facility;
                                 _transactionTypeX = 2;
                                 freeFunds = freeFundsAT * 100;
                                 ledgerBalance = ledgerBalanceAT * 100;
@@ -1826,7 +1826,7 @@ namespace ATM_Bridge
                             case EBALANCE.BalPosCashDeposit:
                                 crbf.Withdraw(_lci, crbf.ChargesTotalAmount(11, _atmAmount), "AW", "1.00", DateDDMMYY, TimeHHMMSS, _atmUnitId.ToUpper(), _atmTraceId.ToUpper(), _atmTraceIdRev.ToUpper(), _atmCardNo.ToUpper(), "", "POS-CASH DEPOSIT", -(_atmAmount), _atmLocation, _cardAcceptorTerminalId, ref ledgerBalanceAT, ref freeFundsAT, ref tranFeeS, ref facility, ref transactionTypeX, ref transactionComments, false, 11, IsCoopBank, _retrievalReferenceNo);
                                 _finalReturnValue = facility.ToString();
-                                _returnCodeFromDb = Convert.ToInt32(facility);
+                                _returnCodeFromDb = facility;
                                 _transactionTypeX = 2;
                                 freeFunds = freeFundsAT * 100;
                                 ledgerBalance = ledgerBalanceAT * 100;
@@ -1834,7 +1834,7 @@ namespace ATM_Bridge
                             case EBALANCE.BalPosCashDepositToCard:
                                 crbf.Withdraw(_lci, crbf.ChargesTotalAmount(13, _atmAmount), "AW", "1.00", DateDDMMYY, TimeHHMMSS, _atmUnitId.ToUpper(), _atmTraceId.ToUpper(), _atmTraceIdRev.ToUpper(), _atmCardNo.ToUpper(), "", "POS-CASH DEPOSIT CARD", -(_atmAmount), _atmLocation, _cardAcceptorTerminalId, ref ledgerBalanceAT, ref freeFundsAT, ref tranFeeS, ref facility, ref transactionTypeX, ref transactionComments, false, 13, IsCoopBank, _retrievalReferenceNo);
                                 _finalReturnValue = facility.ToString();
-                                _returnCodeFromDb = Convert.ToInt32(facility);
+                                _returnCodeFromDb = facility;
                                 _transactionTypeX = 2;
                                 freeFunds = freeFundsAT * 100;
                                 ledgerBalance = ledgerBalanceAT * 100;
@@ -1842,7 +1842,7 @@ namespace ATM_Bridge
                             case EBALANCE.BalPosCashWithdrawal:
                                 crbf.Withdraw(_lci, crbf.ChargesTotalAmount(15, _atmAmount), "AW", "1.00", DateDDMMYY, TimeHHMMSS, _atmUnitId.ToUpper(), _atmTraceId.ToUpper(), _atmTraceIdRev.ToUpper(), _atmCardNo.ToUpper(), "", "POS-CASH WITHDRAWAL", _atmAmount, _atmLocation, _cardAcceptorTerminalId, ref ledgerBalanceAT, ref freeFundsAT, ref tranFeeS, ref facility, ref transactionTypeX, ref transactionComments, false, 15, IsCoopBank, _retrievalReferenceNo);
                                 _finalReturnValue = facility.ToString();
-                                _returnCodeFromDb = Convert.ToInt32(facility);
+                                _returnCodeFromDb = facility;
                                 _transactionTypeX = 2;
                                 freeFunds = freeFundsAT * 100;
                                 ledgerBalance = ledgerBalanceAT * 100;
@@ -1850,7 +1850,7 @@ namespace ATM_Bridge
                             case EBALANCE.BalPosmBanking:
                                 crbf.Withdraw(_lci, crbf.ChargesTotalAmount(14, _atmAmount), "AW", "1.00", DateDDMMYY, TimeHHMMSS, _atmUnitId.ToUpper(), _atmTraceId.ToUpper(), _atmTraceIdRev.ToUpper(), _atmCardNo.ToUpper(), "", "POS-MBANKING", _atmAmount, _atmLocation, _cardAcceptorTerminalId, ref ledgerBalanceAT, ref freeFundsAT, ref tranFeeS, ref facility, ref transactionTypeX, ref transactionComments, false, 14, IsCoopBank, _retrievalReferenceNo);
                                 _finalReturnValue = facility.ToString();
-                                _returnCodeFromDb = Convert.ToInt32(facility);
+                                _returnCodeFromDb = facility;
                                 _transactionTypeX = 2;
                                 freeFunds = freeFundsAT * 100;
                                 ledgerBalance = ledgerBalanceAT * 100;
@@ -1858,7 +1858,7 @@ namespace ATM_Bridge
                             case EBALANCE.BalPosPurchaseWithCashBack:
                                 crbf.Withdraw(_lci, crbf.ChargesTotalAmount(10, _atmAmount), "AW", "1.00", DateDDMMYY, TimeHHMMSS, _atmUnitId.ToUpper(), _atmTraceId.ToUpper(), _atmTraceIdRev.ToUpper(), _atmCardNo.ToUpper(), "", "POS-PURCH W CASHBACK", _atmAmount, _atmLocation, _cardAcceptorTerminalId, ref ledgerBalanceAT, ref freeFundsAT, ref tranFeeS, ref facility, ref transactionTypeX, ref transactionComments, false, 10, IsCoopBank, _retrievalReferenceNo);
                                 _finalReturnValue = facility.ToString();
-                                _returnCodeFromDb = Convert.ToInt32(facility);
+                                _returnCodeFromDb = facility;
                                 _transactionTypeX = 2;
                                 freeFunds = freeFundsAT * 100;
                                 ledgerBalance = ledgerBalanceAT * 100;
@@ -1866,7 +1866,7 @@ namespace ATM_Bridge
                             case EBALANCE.BalPosSchoolPayment:
                                 crbf.Withdraw(_lci, crbf.ChargesTotalAmount(9, _atmAmount), "AW", "1.00", DateDDMMYY, TimeHHMMSS, _atmUnitId.ToUpper(), _atmTraceId.ToUpper(), _atmTraceIdRev.ToUpper(), _atmCardNo.ToUpper(), "", "POS-SCHOOL FEES", _atmAmount, _atmLocation, _cardAcceptorTerminalId, ref ledgerBalanceAT, ref freeFundsAT, ref tranFeeS, ref facility, ref transactionTypeX, ref transactionComments, false, 9, IsCoopBank, _retrievalReferenceNo);
                                 _finalReturnValue = facility.ToString();
-                                _returnCodeFromDb = Convert.ToInt32(facility);
+                                _returnCodeFromDb = facility;
                                 _transactionTypeX = 2;
                                 freeFunds = freeFundsAT * 100;
                                 ledgerBalance = ledgerBalanceAT * 100;
@@ -1885,10 +1885,10 @@ namespace ATM_Bridge
                                     }
 
                                 _finalReturnValue = facility.ToString();
-                                _returnCodeFromDb = Convert.ToInt32(facility);
+                                _returnCodeFromDb = facility;
                                 _transactionTypeX = 0;
-                                freeFunds = Convert.ToDouble(freeFundsAT) * 100;
-                                ledgerBalance = Convert.ToDouble(ledgerBalanceAT) * 100;
+                                freeFunds = freeFundsAT * 100;
+                                ledgerBalance = ledgerBalanceAT * 100;
                                 break;
                         }
 
@@ -1969,8 +1969,8 @@ namespace ATM_Bridge
                         }
                         AT3 += ledgerBalance;
 
-                        if (AT1.ToString().Contains("."))
-                            AT1 = AT1.ToString().Substring(0, AT1.ToString().IndexOf("."));
+                        if (AT1.Contains("."))
+                            AT1 = AT1.Substring(0, AT1.IndexOf("."));
 
                         int uCleaLength = AT1.Length;
                         if (uCleaLength < 12)
@@ -2138,14 +2138,14 @@ namespace ATM_Bridge
                     {
                         mLen = "";
 
-                        amountS = Convert.ToInt32(ministatementline.amount).ToString() + ".00";
+                        amountS = ministatementline.amount.ToString() + ".00";
 
                         if (amountS.Contains("-"))
                             amountS = amountS.Substring(1);
 
                         docNoS = ministatementline.transactionID;
 
-                        if (Convert.ToDouble(ministatementline.amount) < 0)
+                        if (ministatementline.amount < 0)
                             type = "21";
                         else
                             type = "01";
