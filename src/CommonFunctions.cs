@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.IO;
 using System.Text;
 using System.Security.Cryptography;
@@ -148,7 +147,6 @@ namespace ATM_Bridge
             byte[] keyArray;
             byte[] toEncryptArray = System.Text.Encoding.UTF8.GetBytes(toEncrypt);
 
-            System.Configuration.AppSettingsReader settingsReader = new AppSettingsReader();
             string key = "YOUR_ENCRYPTION_KEY";
 
             if (useHashing)
@@ -177,7 +175,6 @@ namespace ATM_Bridge
             byte[] keyArray;
             byte[] toEncryptArray = Convert.FromBase64String(cipherString);
 
-            System.Configuration.AppSettingsReader settingsReader = new AppSettingsReader();
             string key = "YOUR_ENCRYPTION_KEY";
 
             if (useHashing)

@@ -133,8 +133,7 @@ namespace ATM_Bridge
         {
             string transType = iTransType.ToString();
             decimal amountx = (decimal)amount;
-            string isBankAtm = isCoopBankAtm;
-            atmService.Withdraw(ref tranType, ref processCode, ref termId, ref trace, ref reversalTraceId, ref reversed, ref cardNumber, ref transactionDescription, ref amountx, ref atmLocation, ref cardAcceptorterminalId, ref transType, ref isBankAtm, ref refNo, ref cardAccountNumber);
+            atmService.Withdraw(ref tranType, ref processCode, ref termId, ref trace, ref reversalTraceId, ref reversed, ref cardNumber, ref transactionDescription, ref amountx, ref atmLocation, ref cardAcceptorterminalId, ref transType, ref isCoopBankAtm, ref refNo, ref cardAccountNumber);
         }
 
         public void WithdrawMpesa(LinkedCardInfo lci, double charges, string tranType, string processCode, string tranDate, string tranTime, string termId, string trace, string reversalTraceId, string cardNumber, string custAcctTo, string transactionDescription, double amount, string atmLocation, string cardAcceptorterminalId, string phoneNumber, ref double availableAmount, ref double ledgerAmount, ref string narrative, ref int returnCode, ref int retError, ref string errorMessage, bool isReversal, int iTransType, string refNo)
@@ -370,9 +369,7 @@ namespace ATM_Bridge
         }
         public double ChargesTotalAmount(int transactionType, double amount)
         {
-            double totalCharges = 0;
-            totalCharges = (double)atmService.ChargesTotalAmount(transactionType, (decimal)amount);
-            return totalCharges;
+            return (double)atmService.ChargesTotalAmount(transactionType, (decimal)amount);
         }
         public void RequestAuditTrail(string processingCode, string transactionAmount, string cardholderBilling, string transmissionDateTime, string conversionRate, string systemTraceAuditNo, string dateTimeLocal, string expiryDate, string posEntryMode, string functionCode, string posCaptureCode, string transactionFee, string settlementFee, string settlementProcessingFee, string acquiringInstitutionIdCode, string forwardingInstitutionIdCode, string transaction2Data, string retrievalReferenceNo, string authorisationIdResponse, string responseCode, string cardAcceptorTerminalId, string cardAcceptorIdCode, string cardAcceptorNameLocation, string additionalDataPrivate, string transactionCurrencyCode, string settlementCurrencyCode, string cardholderBillingCurCode, string responseIndicator, string serviceIndicator, string replacementAmounts, string receivingInstitutionIdCode, string accountIdentification2, string accountNo, string transactionType, string bitmapHexa, string bitmapBinary)
         {
@@ -401,9 +398,7 @@ namespace ATM_Bridge
             string success = "0";
             string ministatementJson = "";
             atmService.GetAccountMinistatement(cardNumber, ref success, ref ministatementJson);
-            Transactions ministatement = JsonConvert.DeserializeObject<Transactions>(ministatementJson);
-
-            return ministatement;
+            return JsonConvert.DeserializeObject<Transactions>(ministatementJson);
         }
     }
     public class LinkedCardInfo

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using ATM_Bridge;
 
 namespace ATM_Bridge
 {
@@ -1692,14 +1691,11 @@ namespace ATM_Bridge
                 }
 
                 bool ledger = false;
-                string amountS = "", typeAS = "", typeLS = "", typeWTHS = "", typeUS = "", AT1 = "", AT2 = "", AT3 = "", tranFeeS = "", currencyS = "";
+                string typeAS = "", typeLS = "", typeWTHS = "", typeUS = "", AT1 = "", AT2 = "", AT3 = "", tranFeeS = "", currencyS = "";
                 double freeFunds = 0, uClearedEffects = 0, ledgerBalance = 0, ledgerBalanceAT = 0, freeFundsAT = 0;
                 for (int i = 0; i < fieldsPresent.GetUpperBound(0); i++)
                 {
                     tranFeeS = "";
-                    if (fieldsPresent[i, 0] == "2")
-                        amountS = fieldsPresent[i, 4];
-
                     if (fieldsPresent[i, 0] == "3")
                         typeAS = fieldsPresent[i, 4].Substring(2, 2);
 
@@ -2712,23 +2708,10 @@ namespace ATM_Bridge
                 {
                     tempBit += HexToBinary(clientRequest.Substring(8, 32).Substring(i, 1));
                 }
-                var savingsAccType = "";
-                var terminalCode = "";
-                var customerId = "";
-                var transactionType = "";
-
                 for (var i = 0; i < fieldsPresent.GetUpperBound(0); i++)
                 {
                     if (fieldsPresent[i, 0] == "3")
                         _procCode = fieldsPresent[i, 4];
-                    if (fieldsPresent[i, 0] == "41")
-                        savingsAccType = fieldsPresent[i, 4];
-                    if (fieldsPresent[i, 0] == "42")
-                        terminalCode = fieldsPresent[i, 4];
-                    if (fieldsPresent[i, 0] == "94")
-                        customerId = fieldsPresent[i, 4];
-                    if (fieldsPresent[i, 0] == "98")
-                        transactionType = fieldsPresent[i, 4];
                 }
 
                 if (clientRequest.Substring(4, 4) != "1420" && clientRequest.Substring(4, 4) != "1421")
